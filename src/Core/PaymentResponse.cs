@@ -22,7 +22,7 @@ namespace PaymentTerminal.Core
         public string RawResponse { get; set; }
         public bool IsSimulator { get; set; } = false;
 
-        public static PaymentResponse CreateApproved(string invoiceNo, decimal amount, string rrn, string authCode, string scheme, string maskedPan, string tid = "TID01", string walletType = "Card")
+        public static PaymentResponse CreateApproved(string invoiceNo, decimal amount, string rrn, string authCode, string cardScheme, string maskedPan, string tid = "TID01", string paymentMode = "Card")
         {
             return new PaymentResponse
             {
@@ -31,9 +31,9 @@ namespace PaymentTerminal.Core
                 Amount = amount,
                 RRN = rrn,
                 ApprovalCode = authCode,
-                CardScheme = scheme,
+                CardScheme = cardScheme,
                 CardType = "Credit/Debit",
-                WalletType = walletType,
+                WalletType = paymentMode,
                 MaskedPan = maskedPan,
                 TerminalId = tid,
                 MerchantId = "MID_POS01",

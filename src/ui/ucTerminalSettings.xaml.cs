@@ -215,6 +215,18 @@ namespace PaymentTerminal.UI
                 cmbComPort.Text = _config.ComPort;
             }
 
+            if (cmbBaudRate != null)
+            {
+                for (int i = 0; i < cmbBaudRate.Items.Count; i++)
+                {
+                    if ((cmbBaudRate.Items[i] as ComboBoxItem)?.Content?.ToString() == _config.BaudRate.ToString())
+                    {
+                        cmbBaudRate.SelectedIndex = i;
+                        break;
+                    }
+                }
+            }
+
             UpdateUiVisibility();
         }
 
@@ -757,6 +769,7 @@ namespace PaymentTerminal.UI
 
             if (int.TryParse(txtPort.Text.Trim(), out int port)) config.Port = port;
             if (int.TryParse(txtTimeout.Text.Trim(), out int timeout)) config.TimeoutSeconds = timeout;
+            if (int.TryParse((cmbBaudRate?.SelectedItem as ComboBoxItem)?.Content?.ToString(), out int baudRate)) config.BaudRate = baudRate;
 
             // Extract COM port
             string portStr = cmbComPort.Text?.Trim() ?? "";

@@ -46,6 +46,7 @@ namespace PaymentTerminal.Core
         Idle,
         Connecting,
         Connected,
+        Ready,
         WaitingForCard,
         CardInsertedOrTapped,
         PinEntry,

@@ -37,7 +37,7 @@ namespace PaymentTerminal.Drivers
                     int port = _config.Port > 0 ? _config.Port : 20002;
                     var connectTask = client.ConnectAsync(_config.IpAddress, port);
                     var delayTask = Task.Delay(3000, ct);
-                    if (await Task.WhenAny(connectTask, delayTask) == connectTask)
+                    if (await Task.WhenAny(connectTask, delayTask) == connectTask && client.Connected)
                     {
                         sw.Stop();
                         return new ConnectionTestResult
