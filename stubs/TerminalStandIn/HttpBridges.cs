@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -23,34 +22,21 @@ namespace TerminalStandIn
         public object Body { get; set; }
     }
 
-    public class HttpBridge : IDisposable
+    public class HttpBridge : Bridge
     {
-        private readonly TcpListener _listener;
         private readonly X509Certificate2 _certificate;
         private readonly Func<string, Dictionary<string, string>, JObject, HttpReply> _answer;
 
         /// <summary>Serves on address:port; over TLS when a certificate is given.</summary>
         public HttpBridge(IPAddress address, int port, X509Certificate2 certificate, Func<string, Dictionary<string, string>, JObject, HttpReply> answer)
+            : base(address, port)
         {
             _certificate = certificate;
             _answer = answer;
-            _listener = new TcpListener(address, port);
-            _listener.Start();
-            Task.Run(AcceptLoopAsync);
+            Start();
         }
 
-        private async Task AcceptLoopAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             try
             {
@@ -101,7 +87,7 @@ namespace TerminalStandIn
             }
             catch (Exception ex) when (ex is IOException || ex is AuthenticationException || ex is FormatException || ex is JsonException)
             {
-                Console.Error.WriteLine($"Stand-in: request on port {((IPEndPoint)_listener.LocalEndpoint).Port} dropped: {ex.Message}");
+                Console.Error.WriteLine($"Stand-in: request on port {Port} dropped: {ex.Message}");
             }
         }
 
@@ -125,10 +111,6 @@ namespace TerminalStandIn
             stream.Flush();
         }
 
-        public void Dispose()
-        {
-            _listener.Stop();
-        }
     }
 
     public static class HttpProtocols

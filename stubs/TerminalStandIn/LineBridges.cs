@@ -9,39 +9,24 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace TerminalStandIn
 {
     /// <summary>A TCP listener that answers one request a connection (a connection test sends none).</summary>
-    public class LineBridge : IDisposable
+    public class LineBridge : Bridge
     {
-        private readonly TcpListener _listener;
         private readonly byte _endByte;
         private readonly Func<string, string> _answer;
 
-        public LineBridge(IPAddress address, int port, byte endByte, Func<string, string> answer)
+        public LineBridge(IPAddress address, int port, byte endByte, Func<string, string> answer) : base(address, port)
         {
             _endByte = endByte;
             _answer = answer;
-            _listener = new TcpListener(address, port);
-            _listener.Start();
-            Task.Run(AcceptLoopAsync);
+            Start();
         }
 
-        private async Task AcceptLoopAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await _listener.AcceptTcpClientAsync(); }
-                catch { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             try
             {
@@ -60,13 +45,8 @@ namespace TerminalStandIn
             }
             catch (Exception ex) when (ex is IOException || ex is FormatException || ex is KeyNotFoundException || ex is System.Xml.XmlException)
             {
-                Console.Error.WriteLine($"Stand-in: request on port {((IPEndPoint)_listener.LocalEndpoint).Port} dropped: {ex.Message}");
+                Console.Error.WriteLine($"Stand-in: request on port {Port} dropped: {ex.Message}");
             }
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
         }
     }
 
