@@ -4,4 +4,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 gcc -shared -fPIC -O2 -o stubs/serial/ptymodem.so stubs/serial/ptymodem.c -ldl
-dotnet test PaymentTerminal.sln -e LD_PRELOAD="$PWD/stubs/serial/ptymodem.so" "$@"
+dotnet build PaymentTerminal.sln
+dotnet test PaymentTerminal.sln --no-build -e LD_PRELOAD="$PWD/stubs/serial/ptymodem.so" "$@"
