@@ -55,8 +55,9 @@ namespace PaymentTerminal.Config
                 _logger.Warn(ex, $"Failed to load terminal config from {configPath}. Using default configuration.");
             }
 
+            // Defaults are written only where no file exists: a file that can't be read keeps the user's settings
             var defaultConfig = new TerminalConfig();
-            defaultConfig.Save();
+            if (!File.Exists(configPath)) defaultConfig.Save();
             return defaultConfig;
         }
 

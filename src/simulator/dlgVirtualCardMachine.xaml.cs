@@ -122,6 +122,7 @@ namespace PaymentTerminal.Simulator
             lblScreenPrompt.Text = "⏳ Communicating with Bank / Payment Gateway...";
 
             await Task.Delay(1200);
+            if (_completedResponse != null) return; // Cancelled or closed while the bank was being asked
 
             string invoice = _isRefundMode ? _currentRefundRequest?.InvoiceNumber : _currentRequest?.InvoiceNumber;
             decimal amt = _isRefundMode ? (_currentRefundRequest?.Amount ?? 0) : (_currentRequest?.Amount ?? 0);
@@ -137,6 +138,7 @@ namespace PaymentTerminal.Simulator
                 SoundHelper.PlayApprovalChime();
 
                 await Task.Delay(800);
+                if (_completedResponse != null) return;
 
                 _completedResponse = PaymentTerminal.Core.PaymentResponse.CreateApproved(
                     invoice,
@@ -159,6 +161,7 @@ namespace PaymentTerminal.Simulator
                 SoundHelper.PlayDeclineAlert();
 
                 await Task.Delay(1200);
+                if (_completedResponse != null) return;
 
                 _completedResponse = PaymentTerminal.Core.PaymentResponse.CreateDeclined(
                     invoice,

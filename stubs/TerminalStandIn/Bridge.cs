@@ -1,8 +1,10 @@
 // Card-machine stand-in (stubs/TerminalStandIn): what every bridge of the stand-in shares, a TCP listener on
 // one loopback port that serves each connection on its own task.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace TerminalStandIn
@@ -37,6 +39,17 @@ namespace TerminalStandIn
         }
 
         protected abstract void Serve(TcpClient client);
+
+        /// <summary>Sends a reply in two pieces with a pause between, as a card machine's reply often arrives.</summary>
+        public static void WriteInTwoPieces(Stream stream, byte[] reply)
+        {
+            int half = reply.Length / 2;
+            stream.Write(reply, 0, half);
+            stream.Flush();
+            Thread.Sleep(100);
+            stream.Write(reply, half, reply.Length - half);
+            stream.Flush();
+        }
 
         public void Dispose()
         {

@@ -185,7 +185,7 @@ namespace TerminalStandIn
                 {
                     var refund = machine.Refund((string)body["reference_id"], (decimal)body["amount"]);
                     return refund == null
-                        ? Declined(new { status = "FAILED", error_code = CardMachine.DeclineCode, error_description = CardMachine.DeclineMessage })
+                        ? Ok(new { status = "FAILED", error_code = CardMachine.DeclineCode, error_description = CardMachine.DeclineMessage })
                         : Ok(new { status = "REFUNDED", rrn = refund.Rrn, auth_code = refund.AuthCode });
                 }
             }
@@ -239,7 +239,7 @@ namespace TerminalStandIn
                     var sale = machine.Charge((string)body["invoice_no"], (long)body["amount"] / 100m);
                     return sale == null
                         ? Declined(declined)
-                        : Ok(new { id = "pi_" + sale.Rrn, status = "succeeded", amount = (long)body["amount"], card_last4 = sale.Last4, brand = sale.Scheme });
+                        : Ok(new { id = "pi_" + sale.Rrn, status = "succeeded", amount = (long)body["amount"], card_last4 = sale.Last4, brand = sale.Scheme, authorization_code = sale.AuthCode });
                 }
                 case "POST /v1/terminal/connection_tokens":
                     return Ok(new { secret = "pst_" + Guid.NewGuid().ToString("N") });

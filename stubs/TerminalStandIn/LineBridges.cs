@@ -1,6 +1,6 @@
 // Card-machine stand-in (stubs/TerminalStandIn): the local TCP bridges of Pine Labs Plutus, Innoviti UniPay,
 // PAX POSLink and OPI / Nexo terminals. Each reads the one request that its driver sends, up to the
-// request's end byte, asks the CardMachine and answers in that protocol's form. Not a real bridge.
+// request's end byte, asks the CardMachine and answers in that protocol's form, in two pieces. Not a real bridge.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,7 +40,7 @@ namespace TerminalStandIn
                     if (b < 0) return;
 
                     byte[] reply = Encoding.UTF8.GetBytes(_answer(Encoding.UTF8.GetString(request.ToArray()).Trim()));
-                    stream.Write(reply, 0, reply.Length);
+                    WriteInTwoPieces(stream, reply);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is FormatException || ex is KeyNotFoundException || ex is System.Xml.XmlException)

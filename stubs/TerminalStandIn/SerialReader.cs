@@ -35,7 +35,7 @@ namespace TerminalStandIn
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        // Frames end with ETX; an ENQ (the drivers' connection ping) gets no answer
+        // Frames end with ETX; an ENQ (the drivers' connection ping) gets no answer; a reply goes out in two pieces
         private void Serve()
         {
             var frame = new List<byte>();
@@ -52,8 +52,7 @@ namespace TerminalStandIn
                     }
                     byte[] reply = Encoding.ASCII.GetBytes(Answer(Encoding.ASCII.GetString(frame.ToArray())) + (char)Etx);
                     frame.Clear();
-                    _output.Write(reply, 0, reply.Length);
-                    _output.Flush();
+                    Bridge.WriteInTwoPieces(_output, reply);
                 }
             }
             catch (IOException)
@@ -71,7 +70,7 @@ namespace TerminalStandIn
                 return "ERROR RC=30";
             }
             var sale = _machine.Charge(fields[2], cents / 100m);
-            return sale == null ? $"DECLINED RC={CardMachine.DeclineCode}" : $"APPROVED RC=00 RRN={sale.Rrn} AUTH={sale.AuthCode}";
+            return sale == null ? $"DECLINED RC={CardMachine.DeclineCode}" : $"APPROVED RC=00 RRN={sale.Rrn} AUTH={sale.AuthCode} SCHEME={sale.Scheme} PAN=XXXX-XXXX-XXXX-{sale.Last4}";
         }
 
         public void Dispose()

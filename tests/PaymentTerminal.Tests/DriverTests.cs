@@ -21,15 +21,21 @@ namespace PaymentTerminal.Tests
 
         private static PaymentRequest Sale(string invoice, decimal amount) => new PaymentRequest { InvoiceNumber = invoice, Amount = amount };
 
-        // Approves 250.00 (returned for the caller's own checks) and declines 100.51
+        // Approves 250.00 with the card machine's RRN, auth code and card (returned for the caller's own checks)
+        // and declines 100.51. The stand-in sends each TCP and serial reply in two pieces.
         private async Task<PaymentResponse> AssertApprovesThenDeclines(ITerminalProvider driver, string invoice)
         {
             var approved = await driver.SaleAsync(Sale(invoice + "-A", 250m));
             var declined = await driver.SaleAsync(Sale(invoice + "-D", 100.51m));
 
+            var sale = _fx.StandIn.Machine.Find(invoice + "-A");
             Assert.True(approved.IsSuccess, approved.ErrorMessage);
             Assert.Equal(250m, approved.Amount);
-            Assert.Equal(250m, _fx.StandIn.Machine.Find(invoice + "-A").Amount);
+            Assert.Equal(250m, sale.Amount);
+            Assert.Equal(sale.Rrn, approved.RRN);
+            Assert.Equal(sale.AuthCode, approved.ApprovalCode);
+            Assert.Equal(sale.Scheme, approved.CardScheme);
+            Assert.EndsWith(sale.Last4, approved.MaskedPan);
             Assert.False(declined.IsSuccess);
             Assert.Equal("51", declined.ErrorCode);
             Assert.Null(_fx.StandIn.Machine.Find(invoice + "-D"));
@@ -41,11 +47,7 @@ namespace PaymentTerminal.Tests
         {
             var approved = await AssertApprovesThenDeclines(new PineLabsPlutusDriver(_fx.Config(TerminalProviderType.PineLabsPlutus, 8082)), "PL-1");
 
-            var sale = _fx.StandIn.Machine.Find("PL-1-A");
-            Assert.Equal(sale.Rrn, approved.RRN);
-            Assert.Equal(sale.AuthCode, approved.ApprovalCode);
-            Assert.Equal(sale.Scheme, approved.CardScheme);
-            Assert.Equal(sale.MaskedPan, approved.MaskedPan);
+            Assert.Equal(_fx.StandIn.Machine.Find("PL-1-A").MaskedPan, approved.MaskedPan);
         }
 
         [Fact]
@@ -60,6 +62,26 @@ namespace PaymentTerminal.Tests
             Assert.Equal("261210000001", refund.RRN);
             Assert.False(declined.IsSuccess);
             Assert.Equal("REF_FAIL", declined.ErrorCode);
+        }
+
+        // These drivers have no refund message: a refund is never reported approved without the terminal
+        [Fact]
+        public async Task RefundWhereTheDriverHasNoRefundMessageIsNotApproved()
+        {
+            var refund = new RefundRequest { InvoiceNumber = "NOREF-1", Amount = 30m, OriginalRrn = "261210000009" };
+            var drivers = new ITerminalProvider[]
+            {
+                new InnovitiUniPayDriver(_fx.Config(TerminalProviderType.InnovitiUniPay, 8081)),
+                new PaxPosLinkDriver(_fx.Config(TerminalProviderType.PaxPosLink, 10009)),
+                new OpiNexoStandardDriver(_fx.Config(TerminalProviderType.OpiNexoStandard, 20002)),
+                new UsbCdcSerialTerminalDriver(_fx.Config(TerminalProviderType.UsbCdcSerial, 0)),
+                new BluetoothSerialTerminalDriver(_fx.Config(TerminalProviderType.BluetoothSerial, 0))
+            };
+
+            foreach (var driver in drivers)
+            {
+                Assert.Equal("UNSUPPORTED", (await driver.RefundAsync(refund)).ErrorCode);
+            }
         }
 
         [Fact]
@@ -128,13 +150,14 @@ namespace PaymentTerminal.Tests
         }
 
         [Fact]
-        public async Task PaytmLastTransactionRecoversASaleTheMachineApproved()
+        public async Task PaytmLastTransactionRecoversASaleTheMachineApprovedAndTellsAnUnreachableBridgeFromNoSale()
         {
             var driver = new PaytmEdcDriver(_fx.Config(TerminalProviderType.PaytmEdc, 8080));
             var sale = _fx.StandIn.Machine.Charge("PTM-L1", 399.99m); // approved on the machine while the POS lost the link
 
             var found = await driver.GetLastTransactionStatusAsync("PTM-L1");
             var missing = await driver.GetLastTransactionStatusAsync("PTM-L2");
+            var unreachable = await new PaytmEdcDriver(_fx.Config(TerminalProviderType.PaytmEdc, 8080, StandInFixture.SilentAddress)).GetLastTransactionStatusAsync("PTM-L1");
 
             Assert.True(found.IsSuccess);
             Assert.Equal(399.99m, found.Amount);
@@ -144,12 +167,15 @@ namespace PaymentTerminal.Tests
             Assert.Equal(sale.MaskedPan, found.MaskedPan);
             Assert.False(missing.IsSuccess);
             Assert.Equal("NOT_FOUND", missing.ErrorCode);
+            Assert.False(unreachable.IsSuccess);
+            Assert.Equal("EX_ERR", unreachable.ErrorCode);
         }
 
+        // Port 0 (unset) is the bridge's default 9090; a refund the bridge answers FAILED (HTTP 200) is declined
         [Fact]
-        public async Task RazorpayConnectionAndRefund()
+        public async Task RazorpayConnectionAndRefundOnTheDefaultPort()
         {
-            var config = _fx.Config(TerminalProviderType.RazorpayPos, 9090);
+            var config = _fx.Config(TerminalProviderType.RazorpayPos, 0);
             var driver = new RazorpayPosDriver(config);
 
             var connection = await driver.TestConnectionAsync(config);
@@ -186,6 +212,7 @@ namespace PaymentTerminal.Tests
             var connection = await driver.TestConnectionAsync(config);
             var found = await driver.GetLastTransactionStatusAsync("PAYU-Q1");
             var missing = await driver.GetLastTransactionStatusAsync("PAYU-Q2");
+            var unreachable = await new PayUPosDriver(_fx.Config(TerminalProviderType.PayUPos, 8085, StandInFixture.SilentAddress)).GetLastTransactionStatusAsync("PAYU-Q1");
 
             Assert.True(connection.IsSuccess, connection.Message);
             Assert.Equal(HttpProtocols.DeviceModel, connection.DeviceModel);
@@ -195,6 +222,7 @@ namespace PaymentTerminal.Tests
             Assert.Equal(sale.Rrn, found.RRN);
             Assert.Equal(sale.MaskedPan, found.MaskedPan);
             Assert.Equal("NOT_FOUND", missing.ErrorCode);
+            Assert.Equal("EX_ERR", unreachable.ErrorCode);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace PaymentTerminal.Tests
         }
 
         [Fact]
-        public void LoadWithNoFileOrAnUnreadableOneWritesAndReturnsTheDefaults()
+        public void LoadWritesTheDefaultsWhereNoFileIsAndKeepsAnUnreadableFile()
         {
             string path = TerminalConfig.GetConfigFilePath();
             Assert.Equal(Path.GetDirectoryName(typeof(TerminalConfig).Assembly.Location), Path.GetDirectoryName(path));
@@ -34,9 +34,10 @@ namespace PaymentTerminal.Tests
             Assert.True(File.Exists(path));
             Assert.Contains("\"DuplicateChargeWindowSeconds\": 15", File.ReadAllText(path));
 
-            File.WriteAllText(path, "{ \"ProviderType\": ");
+            File.WriteAllText(path, "{ \"ProviderType\": 2, \"IpAddress\": ");
             Assert.Equal(TerminalProviderType.VirtualSimulator, TerminalConfig.Load().ProviderType);
-            Assert.Contains("\"ProviderType\": 0", File.ReadAllText(path));
+            Assert.Equal("{ \"ProviderType\": 2, \"IpAddress\": ", File.ReadAllText(path));
+            File.Delete(path);
         }
     }
 }

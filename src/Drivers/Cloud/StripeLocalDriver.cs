@@ -109,10 +109,10 @@ namespace PaymentTerminal.Drivers
                     if (status.Equals("succeeded", StringComparison.OrdinalIgnoreCase) ||
                         status.Equals("requires_capture", StringComparison.OrdinalIgnoreCase))
                     {
-                        string rrn = resJson["id"]?.ToString() ?? DateTime.Now.ToString("yyMMddHHmmss");
-                        string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
-                        string pan = resJson["card_last4"] != null ? $"**** **** **** {resJson["card_last4"]}" : "**** **** **** 4242";
-                        string scheme = resJson["brand"]?.ToString() ?? "Visa";
+                        string rrn = resJson["id"]?.ToString();
+                        string auth = resJson["authorization_code"]?.ToString();
+                        string pan = resJson["card_last4"] != null ? $"**** **** **** {resJson["card_last4"]}" : null;
+                        string scheme = resJson["brand"]?.ToString();
 
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "Stripe Terminal Payment Approved"));
                         return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, scheme, pan, _config.TerminalId, "Stripe_ApplePay");
@@ -124,7 +124,7 @@ namespace PaymentTerminal.Drivers
             catch (Exception ex)
             {
                 _logger.Error(ex, "Stripe Terminal Sale error");
-                return PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "HW_ERR", $"Cannot reach Stripe Reader on {_config.IpAddress}:{_config.Port} ({ex.Message})");
+                return PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "HW_ERR", $"No readable reply from Stripe Reader on {_config.IpAddress}:{_config.Port} ({ex.Message}): check the reader before charging again");
             }
         }
 
@@ -178,8 +178,9 @@ namespace PaymentTerminal.Drivers
                 string json = JsonConvert.SerializeObject(payload);
                 var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
                 var response = await http.PostAsync($"https://{_config.IpAddress}:{_config.Port}/v1/refunds", content, ct);
+                string status = response.IsSuccessStatusCode ? Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync())["status"]?.ToString() ?? "" : "";
 
-                if (response.IsSuccessStatusCode)
+                if (response.IsSuccessStatusCode && status != "failed" && status != "canceled")
                 {
                     return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_STRIPE", "AUTH_REF", "Refund", "**** **** **** ****", _config.TerminalId, "Card");
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PaymentTerminal.Config;
@@ -80,15 +81,16 @@ namespace PaymentTerminal.Drivers
 
                 StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Processing, "Waiting for Card Swipe / Chip insertion on USB EDC..."));
                 byte[] respBuffer = new byte[1024];
-                int read = await port.BaseStream.ReadAsync(respBuffer, 0, respBuffer.Length, ct);
+                int read = await port.BaseStream.ReadReplyAsync(respBuffer, 0x03, ct);
                 string resp = System.Text.Encoding.ASCII.GetString(respBuffer, 0, read);
+                var fields = TerminalReply.Fields(resp, ' ', ',');
 
-                if (resp.Contains("APPROVED") || resp.Contains("RC=00") || resp.Contains("OK"))
+                if (fields.Contains("APPROVED") || fields.Contains("RC=00") || fields.Contains("OK"))
                 {
-                    string rrn = DateTime.Now.ToString("yyMMddHHmmss");
-                    string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
+                    string rrn = TerminalReply.Value(fields, "RRN");
+                    string auth = TerminalReply.Value(fields, "AUTH");
                     StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "USB EDC Card Approved"));
-                    return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa/MasterCard", "**** **** **** 6214", _config.TerminalId, "Card");
+                    return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, TerminalReply.Value(fields, "SCHEME"), TerminalReply.Value(fields, "PAN"), _config.TerminalId, "Card");
                 }
                 else
                 {
@@ -103,7 +105,7 @@ namespace PaymentTerminal.Drivers
             }
         }
 
-        public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default) => Task.FromResult(PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_SERIAL", "AUTH_REF", "Refund", "**** **** **** ****", _config.TerminalId, "Card"));
+        public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default) => Task.FromResult(PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "UNSUPPORTED", "Refund not supported on generic serial: refund on the terminal"));
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default) => RefundAsync(new RefundRequest { InvoiceNumber = request.InvoiceNumber, Amount = request.Amount, OriginalRrn = request.OriginalRrn, OriginalAuthCode = request.OriginalAuthCode }, ct);
         public Task<PaymentResponse> GetLastTransactionStatusAsync(string invoiceNo, CancellationToken ct = default) => Task.FromResult(PaymentResponse.CreateDeclined(invoiceNo, 0, "UNSUPPORTED", "Querying last status not supported on generic serial"));
         public Task<BatchSettlementResult> SettleBatchAsync(CancellationToken ct = default) => Task.FromResult(new BatchSettlementResult { IsSuccess = true, Message = "USB Serial EDC Batch Settled", BatchNumber = DateTime.Now.ToString("yyyyMMdd") });

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Diagnostics;
 using System.Collections.Concurrent;
+using System.Linq;
 using NLog;
 using PaymentTerminal.Config;
 using PaymentTerminal.Core;
@@ -91,16 +92,17 @@ namespace PaymentTerminal.Drivers
                         TerminalStatusEnum.Processing, "Waiting for customer to Tap / Swipe on Bluetooth Reader...", null, 0));
 
                     byte[] respBuffer = new byte[1024];
-                    int read = await port.BaseStream.ReadAsync(respBuffer, 0, respBuffer.Length, ct);
+                    int read = await port.BaseStream.ReadReplyAsync(respBuffer, 0x03, ct);
                     string resp = Encoding.ASCII.GetString(respBuffer, 0, read);
+                    var fields = TerminalReply.Fields(resp, ' ', ',');
 
-                    if (resp.Contains("APPROVED") || resp.Contains("OK"))
+                    if (fields.Contains("APPROVED") || fields.Contains("OK"))
                     {
-                        string rrn = DateTime.Now.ToString("yyMMddHHmmss");
-                        string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
+                        string rrn = TerminalReply.Value(fields, "RRN");
+                        string auth = TerminalReply.Value(fields, "AUTH");
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(
                             TerminalStatusEnum.Approved, "Bluetooth Card Payment Approved", null, 0));
-                        return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** **** **** 1192", _config.TerminalId, "Bluetooth_mPOS");
+                        return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, TerminalReply.Value(fields, "SCHEME"), TerminalReply.Value(fields, "PAN"), _config.TerminalId, "Bluetooth_mPOS");
                     }
 
                     StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(
@@ -117,7 +119,7 @@ namespace PaymentTerminal.Drivers
 
         public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default)
         {
-            return Task.FromResult(PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_BT", "AUTH_REF", "Refund", "**** **** **** ****", _config.TerminalId, "Card"));
+            return Task.FromResult(PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "UNSUPPORTED", "Refund not supported on Bluetooth reader: refund on the terminal"));
         }
 
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default)

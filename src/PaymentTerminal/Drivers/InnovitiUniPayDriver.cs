@@ -81,15 +81,16 @@ namespace PaymentTerminal.Drivers
 
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Processing, "Customer Authorizing on Innoviti Terminal...", null, 0));
                         byte[] buffer = new byte[2048];
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
+                        int bytesRead = await stream.ReadReplyAsync(buffer, (byte)'\n', ct);
                         string response = Encoding.UTF8.GetString(buffer, 0, bytesRead);
 
                         if (response.Contains("STATUS=APPROVED") || response.Contains("RESP_CODE=00"))
                         {
-                            string rrn = DateTime.Now.ToString("yyMMddHHmmss");
-                            string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
+                            var fields = TerminalReply.Fields(response, '&');
+                            string rrn = TerminalReply.Value(fields, "RRN");
+                            string auth = TerminalReply.Value(fields, "AUTH_CODE");
                             StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "Innoviti Transaction Approved", null, 0));
-                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** **** **** 8821", _config.TerminalId, "Card");
+                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, TerminalReply.Value(fields, "CARD_TYPE"), TerminalReply.Value(fields, "PAN"), _config.TerminalId, "Card");
                         }
                         else
                         {
@@ -108,7 +109,7 @@ namespace PaymentTerminal.Drivers
 
         public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default)
         {
-            return Task.FromResult(PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_INNOVITI", "AUTH_REF", "Refund", "**** **** **** ****", _config.TerminalId, "Card"));
+            return Task.FromResult(PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "UNSUPPORTED", "Refund not supported on Innoviti: refund on the terminal"));
         }
 
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default)

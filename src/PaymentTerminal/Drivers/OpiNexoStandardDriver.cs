@@ -84,15 +84,15 @@ namespace PaymentTerminal.Drivers
 
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Processing, "Waiting for customer on Ingenico/Verifone terminal...", null, 0));
                         byte[] buffer = new byte[4096];
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
+                        int bytesRead = await stream.ReadReplyAsync(buffer, (byte)'\n', ct);
                         string response = Encoding.UTF8.GetString(buffer, 0, bytesRead);
 
                         if (response.Contains("OverallResult=\"Success\"") || response.Contains("APPROVED") || response.Contains("Result=\"Success\""))
                         {
-                            string rrn = DateTime.Now.ToString("yyMMddHHmmss");
-                            string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
+                            string rrn = TerminalReply.Attribute(response, "RRN");
+                            string auth = TerminalReply.Attribute(response, "ApprovalCode");
                             StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "OPI Payment Approved", null, 0));
-                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "MasterCard", "**** **** **** 9012", _config.TerminalId, "ApplePay/NFC/Card");
+                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, TerminalReply.Attribute(response, "CardCircuit"), TerminalReply.Attribute(response, "CardPAN"), _config.TerminalId, "ApplePay/NFC/Card");
                         }
                         else
                         {
@@ -111,7 +111,7 @@ namespace PaymentTerminal.Drivers
 
         public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default)
         {
-            return Task.FromResult(PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_OPI", "AUTH_OPI", "Refund", "**** **** **** ****", _config.TerminalId, "Card"));
+            return Task.FromResult(PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "UNSUPPORTED", "Refund not supported on OPI standard: refund on the terminal"));
         }
 
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -82,15 +83,17 @@ namespace PaymentTerminal.Drivers
 
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Processing, "Waiting for customer to Tap / Insert Card on PAX...", null, 0));
                         byte[] buffer = new byte[4096];
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
+                        int bytesRead = await stream.ReadReplyAsync(buffer, 0x03, ct);
                         string response = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                        // Reply: status FS result code FS result text FS RRN FS auth code FS card scheme FS masked PAN
+                        var fields = TerminalReply.Fields(response, '\u001C');
 
-                        if (response.Contains("000000") || response.Contains("OK") || response.Contains("APPROVED"))
+                        if (fields.Contains("000000") || fields.Contains("OK") || fields.Contains("APPROVED"))
                         {
-                            string rrn = DateTime.Now.ToString("yyMMddHHmmss");
-                            string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
+                            string rrn = fields.ElementAtOrDefault(3);
+                            string auth = fields.ElementAtOrDefault(4);
                             StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "PAX Transaction Approved", null, 0));
-                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** **** **** 4123", _config.TerminalId, "ApplePay/NFC/Card");
+                            return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, fields.ElementAtOrDefault(5), fields.ElementAtOrDefault(6), _config.TerminalId, "ApplePay/NFC/Card");
                         }
                         else
                         {
@@ -109,7 +112,7 @@ namespace PaymentTerminal.Drivers
 
         public Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default)
         {
-            return Task.FromResult(PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_PAX", "AUTH_PAX", "Refund", "**** **** **** ****", _config.TerminalId, "Card"));
+            return Task.FromResult(PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "UNSUPPORTED", "Refund not supported on PAX: refund on the terminal"));
         }
 
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default)

@@ -147,10 +147,10 @@ namespace PaymentTerminal.Drivers
                         var result = PaymentResponse.CreateApproved(
                             request.InvoiceNumber,
                             request.Amount,
-                            rrn: json["rrn"]?.ToString() ?? (json["bankTxnId"]?.ToString() ?? DateTime.Now.ToString("yyMMddHHmmss")),
-                            authCode: json["authCode"]?.ToString() ?? "AUTH" + new Random().Next(100000, 999999),
-                            cardScheme: json["cardScheme"]?.ToString() ?? (json["paymentMode"]?.ToString() ?? "Visa"),
-                            maskedPan: json["maskedPan"]?.ToString() ?? "**** **** **** 1234",
+                            rrn: json["rrn"]?.ToString() ?? json["bankTxnId"]?.ToString(),
+                            authCode: json["authCode"]?.ToString(),
+                            cardScheme: json["cardScheme"]?.ToString() ?? json["paymentMode"]?.ToString(),
+                            maskedPan: json["maskedPan"]?.ToString(),
                             tid: _config.TerminalId,
                             paymentMode: json["paymentMode"]?.ToString() ?? "Card"
                         );
@@ -200,7 +200,7 @@ namespace PaymentTerminal.Drivers
                     string newToken = json["token"]?.ToString() ?? json["sessionToken"]?.ToString();
                     if (!string.IsNullOrEmpty(newToken))
                     {
-                        _config.ApiKey = newToken;
+                        _httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", newToken);
                         _logger.Info("Paytm session token refreshed successfully.");
                         return true;
                     }
@@ -243,7 +243,7 @@ namespace PaymentTerminal.Drivers
                             request.InvoiceNumber,
                             request.Amount,
                             rrn: json["rrn"]?.ToString() ?? request.OriginalRrn,
-                            authCode: json["authCode"]?.ToString() ?? "REF" + new Random().Next(100000, 999999),
+                            authCode: json["authCode"]?.ToString(),
                             cardScheme: "Refund",
                             maskedPan: "**** **** **** ****",
                             tid: _config.TerminalId,
@@ -288,15 +288,20 @@ namespace PaymentTerminal.Drivers
                             rrn: json["rrn"]?.ToString(),
                             authCode: json["authCode"]?.ToString(),
                             cardScheme: json["scheme"]?.ToString() ?? "Card",
-                            maskedPan: json["maskedPan"]?.ToString() ?? "**** **** **** 1234",
+                            maskedPan: json["maskedPan"]?.ToString(),
                             tid: _config.TerminalId,
                             paymentMode: "Card");
                     }
+                }
+                else if (response.StatusCode != System.Net.HttpStatusCode.NotFound)
+                {
+                    return PaymentResponse.CreateDeclined(invoiceNo, 0, "HTTP_ERR", $"Paytm Bridge Error {(int)response.StatusCode}");
                 }
             }
             catch (Exception ex)
             {
                 _logger.Warn(ex, "Failed to get last transaction status from Paytm");
+                return PaymentResponse.CreateDeclined(invoiceNo, 0, "EX_ERR", ex.Message);
             }
             return PaymentResponse.CreateDeclined(invoiceNo, 0, "NOT_FOUND", "No previous transaction record found");
         }

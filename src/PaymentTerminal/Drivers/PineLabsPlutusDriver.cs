@@ -89,15 +89,15 @@ namespace PaymentTerminal.Drivers
                             TerminalStatusEnum.Processing, "Please Swipe / Insert / Tap Card on Pine Labs Machine..."));
 
                         byte[] buffer = new byte[2048];
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
+                        int bytesRead = await stream.ReadReplyAsync(buffer, (byte)'\n', ct);
                         string response = Encoding.ASCII.GetString(buffer, 0, bytesRead);
 
                         if (IsApprovedResponse(response))
                         {
-                            string rrn = ExtractField(response, "RRN") ?? DateTime.Now.ToString("yyMMddHHmmss");
-                            string auth = ExtractField(response, "AUTH") ?? "AUTH" + new Random().Next(100000, 999999);
-                            string pan = ExtractField(response, "PAN") ?? "**** **** **** 5678";
-                            string scheme = ExtractField(response, "SCHEME") ?? "Visa";
+                            string rrn = ExtractField(response, "RRN");
+                            string auth = ExtractField(response, "AUTH");
+                            string pan = ExtractField(response, "PAN");
+                            string scheme = ExtractField(response, "SCHEME");
 
                             StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(
                                 TerminalStatusEnum.Approved, "Pine Labs Transaction Approved"));
@@ -136,7 +136,7 @@ namespace PaymentTerminal.Drivers
                         await stream.WriteAsync(data, 0, data.Length, ct);
 
                         byte[] buffer = new byte[2048];
-                        int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct);
+                        int bytesRead = await stream.ReadReplyAsync(buffer, (byte)'\n', ct);
                         string response = Encoding.ASCII.GetString(buffer, 0, bytesRead);
 
                         if (IsApprovedResponse(response))

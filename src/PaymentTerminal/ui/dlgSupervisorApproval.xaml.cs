@@ -103,12 +103,6 @@ namespace PaymentTerminal.UI
         {
             try
             {
-                // Hardcoded fallback for local desks (admin/1)
-                if (username.Equals("admin", StringComparison.OrdinalIgnoreCase) && (password == "1" || password == "admin"))
-                {
-                    return true;
-                }
-
                 // Dynamic reflection lookup for Inventory+ ServiceFactory MasterData.GetUsers()
                 foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {

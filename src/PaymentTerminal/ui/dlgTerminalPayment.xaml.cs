@@ -131,7 +131,9 @@ namespace PaymentTerminal.UI
                 }
                 else
                 {
-                    lblSubStatus.Text = "No previous approval found on machine. Please proceed with transaction.";
+                    lblSubStatus.Text = recovered?.ErrorCode == "NOT_FOUND"
+                        ? "No previous approval found on machine. Please proceed with transaction."
+                        : "Could not check the terminal: " + recovered?.ErrorMessage;
                 }
             }
             finally

@@ -194,7 +194,7 @@ namespace PaymentTerminal
                     }
                     else
                     {
-                        supervisorApproved = true; // Headless/non-UI execution
+                        supervisorApproved = false; // Headless/non-UI execution: no supervisor can approve, so the sale is not pushed
                     }
 
                     if (!supervisorApproved)

@@ -122,10 +122,10 @@ namespace PaymentTerminal.Drivers
                     if (status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase) || 
                         status.Equals("APPROVED", StringComparison.OrdinalIgnoreCase))
                     {
-                        var rrn = json["rrn"]?.ToString() ?? json["bankRefNum"]?.ToString() ?? DateTime.Now.ToString("yyMMddHHmmss");
-                        var authCode = json["authCode"]?.ToString() ?? json["txnId"]?.ToString() ?? "PAYU" + new Random().Next(100000, 999999);
-                        var cardScheme = json["cardScheme"]?.ToString() ?? json["paymentMode"]?.ToString() ?? "Visa";
-                        var maskedPan = json["maskedCardNumber"]?.ToString() ?? json["vpa"]?.ToString() ?? "**** 5566";
+                        var rrn = json["rrn"]?.ToString() ?? json["bankRefNum"]?.ToString();
+                        var authCode = json["authCode"]?.ToString() ?? json["txnId"]?.ToString();
+                        var cardScheme = json["cardScheme"]?.ToString() ?? json["paymentMode"]?.ToString();
+                        var maskedPan = json["maskedCardNumber"]?.ToString() ?? json["vpa"]?.ToString();
                         var approvedAmount = json["amount"] != null ? Convert.ToDecimal(json["amount"]) : request.Amount;
                         
                         SafeRaiseStatus(TerminalStatusEnum.Approved, "Payment Approved via PayU");
@@ -195,8 +195,8 @@ namespace PaymentTerminal.Drivers
                     var status = json["status"]?.ToString() ?? "";
                     if (status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase) || status.Equals("APPROVED", StringComparison.OrdinalIgnoreCase))
                     {
-                        var rrn = json["rrn"]?.ToString() ?? DateTime.Now.ToString("yyMMddHHmmss");
-                        var authCode = json["refundId"]?.ToString() ?? "REF" + new Random().Next(100000, 999999);
+                        var rrn = json["rrn"]?.ToString();
+                        var authCode = json["refundId"]?.ToString();
                         var refundedAmount = json["amount"] != null ? Convert.ToDecimal(json["amount"]) : request.Amount;
                         
                         SafeRaiseStatus(TerminalStatusEnum.Approved, "Refund Successful");
@@ -225,7 +225,12 @@ namespace PaymentTerminal.Drivers
             try
             {
                 var url = $"{BaseUrl}/payu/transaction/query?invoiceNumber={invoiceNo}";
-                var response = await _httpClient.GetAsync(url, ct);
+                var requestMsg = new HttpRequestMessage(HttpMethod.Get, url);
+                if (!string.IsNullOrEmpty(_config.ApiKey))
+                {
+                    requestMsg.Headers.Add("Authorization", $"Bearer {_config.ApiKey}");
+                }
+                var response = await _httpClient.SendAsync(requestMsg, ct);
                 if (response.IsSuccessStatusCode)
                 {
                     var res = await response.Content.ReadAsStringAsync();
@@ -244,8 +249,15 @@ namespace PaymentTerminal.Drivers
                         );
                     }
                 }
+                else if (response.StatusCode != System.Net.HttpStatusCode.NotFound)
+                {
+                    return PaymentResponse.CreateDeclined(invoiceNo, 0m, "COMM_ERR", $"PayU POS HTTP {(int)response.StatusCode}");
+                }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                return PaymentResponse.CreateDeclined(invoiceNo, 0m, "EX_ERR", ex.Message);
+            }
             
             return PaymentResponse.CreateDeclined(invoiceNo, 0m, "NOT_FOUND", "No prior transaction found");
         }
@@ -267,7 +279,12 @@ namespace PaymentTerminal.Drivers
             try
             {
                 var url = $"{BaseUrl}/payu/transaction/cancel";
-                var response = await _httpClient.PostAsync(url, new StringContent("{}", Encoding.UTF8, "application/json"));
+                var requestMsg = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+                if (!string.IsNullOrEmpty(_config.ApiKey))
+                {
+                    requestMsg.Headers.Add("Authorization", $"Bearer {_config.ApiKey}");
+                }
+                var response = await _httpClient.SendAsync(requestMsg);
                 return response.IsSuccessStatusCode;
             }
             catch { return false; }

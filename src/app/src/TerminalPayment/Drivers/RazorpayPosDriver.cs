@@ -19,6 +19,7 @@ namespace PaymentTerminal.Drivers
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private readonly HttpClient _httpClient;
         private TerminalConfig _config;
+        private string _sessionToken; // from refresh_token; sent in place of the API key, which stays for the next refresh
 
         public string ProviderId => "RazorpayPos";
         public string DisplayName => "Razorpay POS / Ezetap (WebSocket / REST)";
@@ -31,6 +32,8 @@ namespace PaymentTerminal.Drivers
             _config = config ?? TerminalConfig.Load();
             _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(_config.TimeoutSeconds, 10)) };
         }
+
+        private int Port => _config.Port > 0 ? _config.Port : 9090;
 
         public async Task<ConnectionTestResult> TestConnectionAsync(TerminalConfig config, CancellationToken ct = default)
         {
@@ -83,9 +86,9 @@ namespace PaymentTerminal.Drivers
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(_config.TimeoutSeconds, 5)) };
                 
                 // Add credentials if configured
-                if (!string.IsNullOrEmpty(_config.ApiKey))
+                if (!string.IsNullOrEmpty(_sessionToken ?? _config.ApiKey))
                 {
-                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Api-Key", _config.ApiKey);
+                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Api-Key", _sessionToken ?? _config.ApiKey);
                 }
 
                 var payload = new
@@ -100,7 +103,7 @@ namespace PaymentTerminal.Drivers
                 var json = JsonConvert.SerializeObject(payload);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await http.PostAsync($"http://{_config.IpAddress}:{_config.Port}/push_payment", content, ct);
+                var response = await http.PostAsync($"http://{_config.IpAddress}:{Port}/push_payment", content, ct);
                 var respContent = await response.Content.ReadAsStringAsync();
 
                 // Auto-Retry Login if Session/Unauthorized
@@ -125,10 +128,10 @@ namespace PaymentTerminal.Drivers
                     if (status.Equals("AUTHORIZED", StringComparison.OrdinalIgnoreCase) || 
                         status.Equals("SUCCESS", StringComparison.OrdinalIgnoreCase))
                     {
-                        var rrn = resJson["rrn"]?.ToString() ?? DateTime.Now.ToString("yyMMddHHmmss");
-                        var auth = resJson["auth_code"]?.ToString() ?? "AUTH" + new Random().Next(100000, 999999);
-                        var pan = resJson["card_last4"] != null ? $"**** **** **** {resJson["card_last4"]}" : "**** **** **** 5512";
-                        var scheme = resJson["card_type"]?.ToString() ?? "Visa";
+                        var rrn = resJson["rrn"]?.ToString();
+                        var auth = resJson["auth_code"]?.ToString();
+                        var pan = resJson["card_last4"] != null ? $"**** **** **** {resJson["card_last4"]}" : null;
+                        var scheme = resJson["card_type"]?.ToString();
 
                         StatusChanged?.Invoke(this, new TerminalStatusUpdateEventArgs(TerminalStatusEnum.Approved, "Razorpay POS Transaction Approved", null, 0));
                         return PaymentResponse.CreateApproved(
@@ -142,7 +145,7 @@ namespace PaymentTerminal.Drivers
             catch (Exception ex)
             {
                 _logger.Error(ex, "Razorpay POS Sale error");
-                return PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "HW_ERR", $"Cannot connect to Razorpay POS on {_config.IpAddress}:{_config.Port} ({ex.Message})");
+                return PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "HW_ERR", $"No readable reply from Razorpay POS on {_config.IpAddress}:{Port} ({ex.Message}): check the terminal before charging again");
             }
         }
 
@@ -162,7 +165,7 @@ namespace PaymentTerminal.Drivers
                 };
 
                 var content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                var resp = await http.PostAsync($"http://{_config.IpAddress}:{_config.Port}/refresh_token", content, ct);
+                var resp = await http.PostAsync($"http://{_config.IpAddress}:{Port}/refresh_token", content, ct);
 
                 if (resp.IsSuccessStatusCode)
                 {
@@ -171,7 +174,7 @@ namespace PaymentTerminal.Drivers
                     var newToken = json["token"]?.ToString() ?? json["session_token"]?.ToString();
                     if (!string.IsNullOrEmpty(newToken))
                     {
-                        _config.ApiKey = newToken;
+                        _sessionToken = newToken;
                         _logger.Info("Razorpay POS session token refreshed successfully.");
                         return true;
                     }
@@ -189,17 +192,18 @@ namespace PaymentTerminal.Drivers
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(_config.TimeoutSeconds, 5)) };
-                if (!string.IsNullOrEmpty(_config.ApiKey))
+                if (!string.IsNullOrEmpty(_sessionToken ?? _config.ApiKey))
                 {
-                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Api-Key", _config.ApiKey);
+                    http.DefaultRequestHeaders.TryAddWithoutValidation("X-Api-Key", _sessionToken ?? _config.ApiKey);
                 }
 
                 var payload = new { type = "refund", amount = request.Amount, reference_id = request.InvoiceNumber, original_rrn = request.OriginalRrn };
                 var json = JsonConvert.SerializeObject(payload);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var response = await http.PostAsync($"http://{_config.IpAddress}:{_config.Port}/refund", content, ct);
-                if (response.IsSuccessStatusCode)
+                var response = await http.PostAsync($"http://{_config.IpAddress}:{Port}/refund", content, ct);
+                var status = response.IsSuccessStatusCode ? JObject.Parse(await response.Content.ReadAsStringAsync())["status"]?.ToString() ?? "" : "";
+                if (response.IsSuccessStatusCode && !status.Equals("FAILED", StringComparison.OrdinalIgnoreCase) && !status.Equals("DECLINED", StringComparison.OrdinalIgnoreCase))
                 {
                     return PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, request.OriginalRrn ?? "REF_RZP", "AUTH_REF", "Refund", "**** **** **** ****", _config.TerminalId, "Card");
                 }
