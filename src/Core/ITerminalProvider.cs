@@ -7,7 +7,7 @@ namespace PaymentTerminal.Core
 {
     public interface ITerminalProvider : IDisposable
     {
-        /// <summary>Unique unique provider id.</summary>
+        /// <summary>Unique provider id.</summary>
         string ProviderId { get; }
 
         /// <summary>Display friendly name.</summary>

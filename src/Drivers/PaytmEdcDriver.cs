@@ -239,7 +239,7 @@ namespace PaymentTerminal.Drivers
                     bool isApproved = json["status"]?.ToString().Equals("SUCCESS", StringComparison.OrdinalIgnoreCase) ?? false;
                     if (isApproved)
                     {
-                        var result = PaymentResponse.CreateApproved(
+                        return PaymentResponse.CreateApproved(
                             request.InvoiceNumber,
                             request.Amount,
                             rrn: json["rrn"]?.ToString() ?? request.OriginalRrn,
@@ -249,7 +249,6 @@ namespace PaymentTerminal.Drivers
                             tid: _config.TerminalId,
                             paymentMode: "Card"
                         );
-                        return result;
                     }
                 }
                 return PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "REF_FAIL", "Paytm refund declined");

@@ -41,8 +41,7 @@ namespace PaymentTerminal.Drivers
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                int port = _config.Port > 0 ? _config.Port : 9090;
-                var resp = await _httpClient.GetAsync($"http://{_config.IpAddress}:{port}/status", ct);
+                var resp = await _httpClient.GetAsync($"http://{_config.IpAddress}:{Port}/status", ct);
                 sw.Stop();
 
                 if (resp.IsSuccessStatusCode)

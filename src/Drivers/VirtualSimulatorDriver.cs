@@ -10,7 +10,7 @@ using PaymentTerminal.Simulator;
 namespace PaymentTerminal.Drivers
 {
     /// <summary>
-    /// Built-in Virtual POS Simulator Driver (Gold Release Testing Driver).
+    /// Built-in Virtual POS Simulator Driver.
     /// Launches a gorgeous simulated handheld card terminal WPF dialog box.
     /// </summary>
     public class VirtualSimulatorDriver : ITerminalProvider
@@ -75,7 +75,7 @@ namespace PaymentTerminal.Drivers
                 try
                 {
                 var dlg = new dlgVirtualCardMachine();
-                    dlg.ExecutePaymentAsync(request);
+                    dlg.BeginPayment(request);
                     dlg.ShowDialog();
                     var res = dlg.GetCompletedResponse();
                     tcs.TrySetResult(res ?? PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "CANCELLED", "Simulation closed by user"));
@@ -97,10 +97,10 @@ namespace PaymentTerminal.Drivers
             await Task.Delay(200, ct);
             string rrn = DateTime.Now.ToString("yyMMdd") + new Random().Next(100000, 999999).ToString();
             string auth = "AUTH" + new Random().Next(100000, 999999).ToString();
-            var result2 = PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** 4821", "SIM_TID01", "Card");
-            result2.IsSimulator = true;
+            var offlineResult = PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** 4821", "SIM_TID01", "Card");
+            offlineResult.IsSimulator = true;
             SafeRaiseStatus(TerminalStatusEnum.Approved, "Approved");
-            return result2;
+            return offlineResult;
         }
 
         public async Task<PaymentResponse> RefundAsync(RefundRequest request, CancellationToken ct = default)
@@ -116,7 +116,7 @@ namespace PaymentTerminal.Drivers
                 try
                 {
                 var dlg = new dlgVirtualCardMachine();
-                    dlg.ExecuteRefundAsync(request);
+                    dlg.BeginRefund(request);
                     dlg.ShowDialog();
                     var res = dlg.GetCompletedResponse();
                     tcs.TrySetResult(res ?? PaymentResponse.CreateDeclined(request.InvoiceNumber, request.Amount, "CANCELLED", "Simulation closed by user"));
@@ -138,11 +138,11 @@ namespace PaymentTerminal.Drivers
             await Task.Delay(200, ct);
             string rrn = DateTime.Now.ToString("yyMMdd") + new Random().Next(100000, 999999).ToString();
             string auth = "REF" + new Random().Next(100000, 999999).ToString();
-            var result2 = PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** 4821", "SIM_TID01", "Card");
-            result2.OriginalRrn = request.OriginalRrn;
-            result2.IsSimulator = true;
+            var offlineResult = PaymentResponse.CreateApproved(request.InvoiceNumber, request.Amount, rrn, auth, "Visa", "**** 4821", "SIM_TID01", "Card");
+            offlineResult.OriginalRrn = request.OriginalRrn;
+            offlineResult.IsSimulator = true;
             SafeRaiseStatus(TerminalStatusEnum.Approved, "Refund Approved");
-            return result2;
+            return offlineResult;
         }
 
         public Task<PaymentResponse> VoidAsync(VoidRequest request, CancellationToken ct = default) => RefundAsync(new RefundRequest

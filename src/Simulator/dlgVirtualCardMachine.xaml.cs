@@ -39,7 +39,7 @@ namespace PaymentTerminal.Simulator
             return _completedResponse;
         }
 
-        public void ExecutePaymentAsync(PaymentTerminal.Core.PaymentRequest request)
+        public void BeginPayment(PaymentTerminal.Core.PaymentRequest request)
         {
             _currentRequest = request;
             _currentRefundRequest = null;
@@ -55,7 +55,7 @@ namespace PaymentTerminal.Simulator
             lblScreenPrompt.Text = "👉 Please Tap, Insert Card or Scan Dynamic QR";
         }
 
-        public void ExecuteRefundAsync(PaymentTerminal.Core.RefundRequest request)
+        public void BeginRefund(PaymentTerminal.Core.RefundRequest request)
         {
             _currentRefundRequest = request;
             _currentRequest = null;
