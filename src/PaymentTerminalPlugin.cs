@@ -18,6 +18,7 @@ namespace PaymentTerminal
         private static readonly object _initLock = new object();
         private static bool _isInitialized = false;
         private static TrayIconManager _trayManager;
+        private static EventHandler<TerminalStatusUpdateEventArgs> _statusHandler;
 
         public static PaymentTerminalPlugin Instance { get; private set; }
 
@@ -63,7 +64,7 @@ namespace PaymentTerminal
                 try
                 {
                     var manager = TerminalManager.Instance;
-                    manager.StatusChanged += (s, e) =>
+                    manager.StatusChanged += _statusHandler = (s, e) =>
                     {
                         try
                         {
@@ -272,6 +273,8 @@ namespace PaymentTerminal
             {
                 _trayManager?.Dispose();
                 _trayManager = null;
+                TerminalManager.Instance.StatusChanged -= _statusHandler;
+                _isInitialized = false;
             }
             catch { }
         }

@@ -18,6 +18,7 @@ namespace PaymentTerminal
         private ToolStripMenuItem _statusMenuItem;
         private ToolStripMenuItem _modeMenuItem;
         private Thread _trayThread;
+        private readonly System.Windows.Forms.ApplicationContext _trayContext = new System.Windows.Forms.ApplicationContext();
         private Dispatcher _wpfDispatcher;
         private static Window _activeConfigWindow = null;
         private static PaymentTerminal.Simulator.dlgVirtualCardMachine _activeSimulatorWindow = null;
@@ -91,10 +92,7 @@ namespace PaymentTerminal
                 UpdateMenuAndTooltip();
 
                 // Subscribe to status updates
-                TerminalManager.Instance.StatusChanged += (s, e) =>
-                {
-                    UpdateMenuAndTooltip();
-                };
+                TerminalManager.Instance.StatusChanged += OnTerminalStatusChanged;
 
                 _notifyIcon.DoubleClick += (s, e) => ShowConfigurationWindow();
                 _notifyIcon.Click += (s, e) =>
@@ -105,12 +103,18 @@ namespace PaymentTerminal
                     }
                 };
 
-                System.Windows.Forms.Application.Run();
+                System.Windows.Forms.Application.Run(_trayContext);
+                _contextMenu.Dispose();
             }
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error running Payment Terminal Tray message loop");
             }
+        }
+
+        private void OnTerminalStatusChanged(object sender, TerminalStatusUpdateEventArgs e)
+        {
+            UpdateMenuAndTooltip();
         }
 
         public void UpdateMenuAndTooltip()
@@ -162,7 +166,7 @@ namespace PaymentTerminal
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     g.Clear(Color.Transparent);
-                    g.FillEllipse(new SolidBrush(Color.FromArgb(16, 78, 150)), 0, 0, 15, 15);
+                    using (var bgBrush = new SolidBrush(Color.FromArgb(16, 78, 150))) g.FillEllipse(bgBrush, 0, 0, 15, 15);
 
                     float fSize = symbol.Length > 1 ? 5.5f : 7.5f;
                     float xPos = symbol.Length > 1 ? 1.0f : 3.0f;
@@ -171,8 +175,8 @@ namespace PaymentTerminal
                         g.DrawString(symbol, font, System.Drawing.Brushes.White, xPos, 1.5f);
                     }
 
-                    g.FillEllipse(new SolidBrush(statusColor), 9, 9, 6, 6);
-                    g.DrawEllipse(new Pen(Color.White, 1f), 9, 9, 6, 6);
+                    using (var statusBrush = new SolidBrush(statusColor)) g.FillEllipse(statusBrush, 9, 9, 6, 6);
+                    using (var ringPen = new Pen(Color.White, 1f)) g.DrawEllipse(ringPen, 9, 9, 6, 6);
 
                     IntPtr hIcon = bmp.GetHicon();
                     if (_currentCustomIcon != null)
@@ -351,6 +355,7 @@ namespace PaymentTerminal
         {
             try
             {
+                TerminalManager.Instance.StatusChanged -= OnTerminalStatusChanged;
                 if (_notifyIcon != null)
                 {
                     _notifyIcon.Visible = false;
@@ -361,6 +366,7 @@ namespace PaymentTerminal
                     DestroyIcon(_currentCustomIcon.Handle);
                     _currentCustomIcon.Dispose();
                 }
+                _trayContext.ExitThread();
             }
             catch { }
         }

@@ -72,12 +72,12 @@ namespace PaymentTerminal.UI
         {
             try
             {
-                var printDocument = new PrintDocument();
+                using var printDocument = new PrintDocument();
                 printDocument.PrintPage += (s, ev) =>
                 {
-                    var titleFont = new System.Drawing.Font("Arial", 11, System.Drawing.FontStyle.Bold);
-                    var regularFont = new System.Drawing.Font("Arial", 9, System.Drawing.FontStyle.Regular);
-                    var boldFont = new System.Drawing.Font("Arial", 9, System.Drawing.FontStyle.Bold);
+                    using var titleFont = new System.Drawing.Font("Arial", 11, System.Drawing.FontStyle.Bold);
+                    using var regularFont = new System.Drawing.Font("Arial", 9, System.Drawing.FontStyle.Regular);
+                    using var boldFont = new System.Drawing.Font("Arial", 9, System.Drawing.FontStyle.Bold);
 
                     float y = 10;
                     ev.Graphics.DrawString("DAILY EDC SETTLEMENT SUMMARY", titleFont, System.Drawing.Brushes.Black, 10, y); y += 22;

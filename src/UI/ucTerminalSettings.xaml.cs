@@ -28,7 +28,7 @@ namespace PaymentTerminal.UI
             this.Loaded += (s, e) => 
             {
                 ApplyAdminAccessRights();
-                ApplyLightTheme();
+                if (_isDarkMode) ApplyDarkTheme(); else ApplyLightTheme();
             };
         }
 

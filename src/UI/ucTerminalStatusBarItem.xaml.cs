@@ -13,8 +13,9 @@ namespace PaymentTerminal.UI
         {
             InitializeComponent();
             
-            // Listen for terminal global status changes
-            TerminalManager.Instance.StatusChanged += OnStatusChanged;
+            // Listen for terminal global status changes while the control is shown
+            Loaded += (s, e) => { TerminalManager.Instance.StatusChanged += OnStatusChanged; UpdateStatusDisplay(); };
+            Unloaded += (s, e) => TerminalManager.Instance.StatusChanged -= OnStatusChanged;
             UpdateStatusDisplay();
         }
 
@@ -31,6 +32,7 @@ namespace PaymentTerminal.UI
                 elStatusDot.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#94A3B8"));
                 lblStatusText.Text = "EDC: Disabled";
                 if (pnlLastTxInfo != null) pnlLastTxInfo.Visibility = Visibility.Collapsed;
+                this.ToolTip = null;
             }
             else
             {
@@ -64,7 +66,7 @@ namespace PaymentTerminal.UI
                         {
                             pnlLastTxInfo.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FEE2E2")); // Light red
                             lblLastTxDetails.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#B91C1C")); // Dark red
-                            string shortErr = (string.IsNullOrEmpty(lastPay.ErrorMessage) || lastPay.ErrorMessage.Length <= 25) ? (lastPay.ErrorMessage ?? "Declined") : lastPay.ErrorMessage.Substring(0, 22) + "...";
+                            string shortErr = (string.IsNullOrEmpty(lastPay.ErrorMessage) || lastPay.ErrorMessage.Length <= 25) ? (string.IsNullOrEmpty(lastPay.ErrorMessage) ? "Declined" : lastPay.ErrorMessage) : lastPay.ErrorMessage.Substring(0, 22) + "...";
                             lblLastTxDetails.Text = $"✖ Rejected: {shortErr}";
                             
                             this.ToolTip = $"Last Transaction: REJECTED / NOT PAID\nInvoice: #{lastPay.InvoiceNumber}\nReason: {lastPay.ErrorMessage}\nError Code: {lastPay.ErrorCode}";
@@ -72,6 +74,7 @@ namespace PaymentTerminal.UI
                         else
                         {
                             pnlLastTxInfo.Visibility = Visibility.Collapsed;
+                            this.ToolTip = null;
                         }
                     }
                 }
