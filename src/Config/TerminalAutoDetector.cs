@@ -159,11 +159,10 @@ namespace PaymentTerminal.Config
         {
             try
             {
-                using (var tcp = new TcpClient())
+                using (var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(1000) })
                 {
-                    var connectTask = tcp.ConnectAsync(ip, 8080);
-                    var delayTask = Task.Delay(1000, ct);
-                    if (await Task.WhenAny(connectTask, delayTask) == connectTask && tcp.Connected)
+                    var resp = await http.GetAsync($"http://{ip}:8080/checkStatus", ct);
+                    if (resp.IsSuccessStatusCode)
                     {
                         var cfg = TerminalConfig.Load();
                         cfg.ProviderType = TerminalProviderType.PaytmEdc;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,10 +9,22 @@ using System.Threading.Tasks;
 namespace PaymentTerminal.Core
 {
     /// <summary>
-    /// Reads and picks apart the replies of the TCP and serial card machines.
+    /// Connects to the TCP card machines, and reads and picks apart the replies of the TCP and serial ones.
     /// </summary>
     public static class TerminalReply
     {
+        /// <summary>Connects within the timeout, as the connection tests do; a machine that doesn't answer, or a cancelled sale, ends the wait.</summary>
+        public static async Task ConnectAsync(this TcpClient client, string host, int port, int timeoutMs, CancellationToken ct)
+        {
+            var connectTask = client.ConnectAsync(host, port);
+            if (await Task.WhenAny(connectTask, Task.Delay(timeoutMs, ct)) != connectTask)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new TimeoutException($"No answer from {host}:{port} within {timeoutMs} ms");
+            }
+            await connectTask;
+        }
+
         /// <summary>Reads a reply that may arrive in several pieces, up to its end byte, the end of the stream or a full buffer.</summary>
         public static async Task<int> ReadReplyAsync(this Stream stream, byte[] buffer, byte endByte, CancellationToken ct)
         {

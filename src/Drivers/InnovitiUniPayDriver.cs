@@ -71,7 +71,7 @@ namespace PaymentTerminal.Drivers
                 int port = _config.Port > 0 ? _config.Port : 8081;
                 using (var client = new TcpClient())
                 {
-                    await client.ConnectAsync(_config.IpAddress, port);
+                    await client.ConnectAsync(_config.IpAddress, port, 3000, ct);
                     using (var stream = client.GetStream())
                     {
                         long amountInPaise = (long)(request.Amount * 100);

@@ -73,7 +73,7 @@ namespace PaymentTerminal.Drivers
                 int port = _config.Port > 0 ? _config.Port : 20002;
                 using (var client = new TcpClient())
                 {
-                    await client.ConnectAsync(_config.IpAddress, port);
+                    await client.ConnectAsync(_config.IpAddress, port, 3000, ct);
                     using (var stream = client.GetStream())
                     {
                         string currency = SecurityElement.Escape(request.CurrencySymbol);

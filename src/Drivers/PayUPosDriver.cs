@@ -63,10 +63,10 @@ namespace PaymentTerminal.Drivers
                         Message = "PayU POS Device Connected & Ready",
                         LatencyMs = sw.ElapsedMilliseconds,
                         DeviceModel = json["model"]?.ToString() ?? "PayU Smart EDC",
-                        SerialNumber = json["serialNumber"]?.ToString() ?? "PAYU-POS-01",
+                        SerialNumber = json["serialNumber"]?.ToString(),
                         TerminalId = json["tid"]?.ToString() ?? _config.TerminalId,
-                        BatteryLevel = json["batteryLevel"]?.ToString() ?? "90%",
-                        FirmwareVersion = json["firmwareVersion"]?.ToString() ?? "v3.2-PAYU"
+                        BatteryLevel = json["batteryLevel"]?.ToString(),
+                        FirmwareVersion = json["firmwareVersion"]?.ToString()
                     };
                 }
             }

@@ -60,10 +60,10 @@ namespace PaymentTerminal.Drivers
                         Message = "Paytm EDC Bridge Connected & Ready",
                         LatencyMs = sw.ElapsedMilliseconds,
                         DeviceModel = json["deviceModel"]?.ToString() ?? "Paytm Smart POS",
-                        SerialNumber = json["serialNumber"]?.ToString() ?? "PAYTM-EDC-01",
+                        SerialNumber = json["serialNumber"]?.ToString(),
                         TerminalId = json["tid"]?.ToString() ?? _config.TerminalId,
-                        BatteryLevel = json["battery"]?.ToString() ?? "85%",
-                        FirmwareVersion = json["version"]?.ToString() ?? "v3.2.1"
+                        BatteryLevel = json["battery"]?.ToString(),
+                        FirmwareVersion = json["version"]?.ToString()
                     };
                 }
                 return new ConnectionTestResult

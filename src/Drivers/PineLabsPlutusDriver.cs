@@ -77,7 +77,7 @@ namespace PaymentTerminal.Drivers
                 var port = _config.Port > 0 ? _config.Port : 8082;
                 using (var client = new TcpClient())
                 {
-                    await client.ConnectAsync(_config.IpAddress, port);
+                    await client.ConnectAsync(_config.IpAddress, port, 3000, ct);
                     using (var stream = client.GetStream())
                     {
                         long amountInPaise = (long)(request.Amount * 100);
@@ -127,7 +127,7 @@ namespace PaymentTerminal.Drivers
                 var port = _config.Port > 0 ? _config.Port : 8082;
                 using (var client = new TcpClient())
                 {
-                    await client.ConnectAsync(_config.IpAddress, port);
+                    await client.ConnectAsync(_config.IpAddress, port, 3000, ct);
                     using (var stream = client.GetStream())
                     {
                         long amountInPaise = (long)(request.Amount * 100);

@@ -39,7 +39,8 @@ namespace PaymentTerminal.Drivers
             try
             {
                 // Supports Stripe Local network connection reader ping
-                var resp = await _httpClient.GetAsync($"https://{_config.IpAddress}:4443/v1/reader", ct);
+                var resp = await _httpClient.GetAsync($"https://{_config.IpAddress}:{_config.Port}/v1/reader", ct);
+                resp.EnsureSuccessStatusCode();
                 sw.Stop();
                 return new ConnectionTestResult
                 {
